@@ -86,7 +86,8 @@ namespace DownloadMSHTML {
         }
 
         static bool WriteErrorMessage(string message) {
-            if (MessageBox.Show(new Win32Window(), message, "Web Stimulus Installer", MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) == DialogResult.Retry)
+            IWin32Window owner = new Win32Window();
+            if (MessageBox.Show(owner.Handle == IntPtr.Zero ? null : owner, message, "Web Stimulus Installer", MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) == DialogResult.Retry)
                 return true;
             else {
                 Environment.Exit(1);
