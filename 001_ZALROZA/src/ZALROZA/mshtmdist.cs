@@ -29,6 +29,7 @@ namespace DownloadMSHTML {
                 try {
                     response = (HttpWebResponse)webRequest.GetResponse();
                     if (response.StatusCode != HttpStatusCode.OK) {
+                        response.Close();
                         if (WriteErrorMessage(String.Format("The installer can't download {0}.\r\nThe server returned status code {1}.", URL, response.StatusCode.ToString())))
                             continue;
                     }

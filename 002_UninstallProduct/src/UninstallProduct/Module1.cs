@@ -12,7 +12,7 @@ namespace UninstallProduct
     [StandardModule]
     internal sealed class Module1
     {
-        private static Thread MainThread;
+        private static ManualResetEvent uninstallDone = new ManualResetEvent(false);
 
         private static string productName;
 
@@ -61,11 +61,10 @@ namespace UninstallProduct
                 }
                 else
                 {
-                    MainThread = Thread.CurrentThread;
                     Thread StartThread = new Thread(new ThreadStart(StartUnistall));
                     StartThread.IsBackground = true;
                     StartThread.Start();
-                    MainThread.Suspend();
+                    uninstallDone.WaitOne();
                 }
             }
         }
@@ -97,7 +96,7 @@ namespace UninstallProduct
                             + (productName + " from Add/Remove programs."));
                 Interaction.MsgBox(message, MsgBoxStyle.Critical | MsgBoxStyle.OkOnly, productName);
                 refreshTimer.Stop();
-                MainThread.Resume();
+                uninstallDone.Set();
             }
             timerHits = checked(timerHits + 1);
             DeleteProcess.Refresh();
@@ -140,7 +139,7 @@ namespace UninstallProduct
                             + StringType.FromInteger(nExitCode));
                 Interaction.MsgBox(message, MsgBoxStyle.Critical | MsgBoxStyle.OkOnly, productName);
             }
-            MainThread.Resume();
+            uninstallDone.Set();
         }
     }
 }
