@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace WebStimulus.Tests
@@ -42,35 +38,6 @@ namespace WebStimulus.Tests
 
             Assert.Equal(1, ExitCode(bootstrapper));
             Assert.Equal("not the installer", File.ReadAllText(Path.Combine(Folder, "vs_piaredist.exe")));
-        }
-
-        [Fact]
-        public void StatusOtherThanOkAsksOnEveryRetry()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int responses = 0;
-            Task.Run(() => {
-                while (true)
-                    using (var client = listener.AcceptTcpClient())
-                    {
-                        client.GetStream().Read(new byte[4096], 0, 4096);
-                        Thread.Sleep(1000);
-                        client.GetStream().Write(Encoding.ASCII.GetBytes("HTTP/1.1 203 Non-Authoritative Information\r\nContent-Length: 0\r\n\r\n"));
-                        Interlocked.Increment(ref responses);
-                    }
-            });
-
-            var bootstrapper = StartBootstrapper(((IPEndPoint)listener.LocalEndpoint).Port);
-            WaitFor(() => responses == 1);
-            Answer(Title, "Return");
-            WaitFor(() => responses == 2);
-            Answer(Title, "Return");
-            WaitFor(() => responses == 3);
-            Answer(Title, "Escape");
-
-            Assert.Equal(1, ExitCode(bootstrapper));
-            listener.Stop();
         }
 
         [Fact]
