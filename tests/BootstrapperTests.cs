@@ -13,7 +13,7 @@ namespace WebStimulus.Tests
         Process StartBootstrapper(int proxyPort)
         {
             var environment = new Dictionary<string, string> { ["http_proxy"] = "http://127.0.0.1:" + proxyPort, ["TMPDIR"] = Folder };
-            return Start(environment, false, "mono", Path.Combine(Root, "001_ZALROZA/src/ZALROZA/bin/Debug/net48/ZALROZA.exe"));
+            return Start(environment, false, "mono", Path.Combine(Root, "src/DownloadMSHTML/bin/Debug/net48/DownloadMSHTML.exe"));
         }
 
         [Fact]

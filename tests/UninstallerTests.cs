@@ -22,7 +22,7 @@ namespace WebStimulus.Tests
                 ["PATH"] = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"),
                 ["MSI_PRODUCTS"] = Folder
             };
-            var exe = Path.Combine(Root, "002_UninstallProduct/src/UninstallProduct/bin/Debug/net48/UninstallProduct.exe");
+            var exe = Path.Combine(Root, "src/UninstallProduct/bin/Debug/net48/UninstallProduct.exe");
             return Start(environment, false, "mono", arguments.Prepend(exe).ToArray());
         }
 
