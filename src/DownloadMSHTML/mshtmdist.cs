@@ -49,7 +49,7 @@ namespace DownloadMSHTML {
                 int count = stream.Read(buf, 0, buf.Length);
                 while (count > 0) {
                     fs.Write(buf, 0, count);
-                    count = stream.Read(buf, 0, buf.Length); ;
+                    count = stream.Read(buf, 0, buf.Length);
                 }
                 if (!CheckFileHash(fs))
                     break; // Installer is ok.
@@ -67,19 +67,19 @@ namespace DownloadMSHTML {
             fs.Position = 0;
             MD5CryptoServiceProvider MD5 = new MD5CryptoServiceProvider();
             byte[] realHash = MD5.ComputeHash(fs);
-            bool corrupted = true;
+            bool matches = true;
             byte[] oldHash = EXPECTED_HASH;
             if (realHash.Length == oldHash.Length) {
                 for (int i = 0; i < realHash.Length; i++) {
                     if (realHash[i] != oldHash[i])
-                        corrupted = false;
+                        matches = false;
                 }
             }
             else {
-                corrupted = false;
+                matches = false;
             }
 
-            if (!corrupted) {
+            if (!matches) {
                 fs.Close();
                 return WriteErrorMessage(String.Format("The installer can't install file from {0}.\r\nThe downloaded file seems to be corrupt.", URL));
             }
