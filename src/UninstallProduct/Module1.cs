@@ -1,5 +1,4 @@
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -9,7 +8,6 @@ using Timer = System.Timers.Timer;
 
 namespace UninstallProduct
 {
-    [StandardModule]
     internal sealed class Module1
     {
         private static ManualResetEvent uninstallDone = new ManualResetEvent(false);
@@ -104,10 +102,8 @@ namespace UninstallProduct
             {
                 int UpdateProcessExitCode = DeleteProcess.ExitCode;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ProjectData.SetProjectError(ex);
-                ProjectData.ClearProjectError();
             }
         }
 
@@ -136,7 +132,7 @@ namespace UninstallProduct
             {
                 message = 
                     (productName + " unistall failed. Error Code: " 
-                            + StringType.FromInteger(nExitCode));
+                            + nExitCode);
                 Interaction.MsgBox(message, MsgBoxStyle.Critical | MsgBoxStyle.OkOnly, productName);
             }
             uninstallDone.Set();

@@ -28,34 +28,3 @@ namespace Microsoft.VisualBasic
         }
     }
 }
-
-namespace Microsoft.VisualBasic.CompilerServices
-{
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class StandardModuleAttribute : Attribute
-    {
-    }
-
-    public static class ProjectData
-    {
-        private static Exception projectError;
-
-        public static void SetProjectError(Exception ex)
-        {
-            projectError = ex;
-        }
-
-        public static void ClearProjectError()
-        {
-            projectError = null;
-        }
-    }
-
-    public static class StringType
-    {
-        public static string FromInteger(int Value)
-        {
-            return Value.ToString();
-        }
-    }
-}
