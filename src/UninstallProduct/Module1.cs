@@ -80,11 +80,11 @@ namespace UninstallProduct
         {
             refreshTimer = new System.Timers.Timer();
             refreshTimer.Interval = 500.0;
-            refreshTimer.Elapsed += MonitorUpdateFinish;
+            refreshTimer.Elapsed += MonitorDeleteFinish;
             refreshTimer.Start();
         }
 
-        private static void MonitorUpdateFinish(object sender, ElapsedEventArgs e)
+        private static void MonitorDeleteFinish(object sender, ElapsedEventArgs e)
         {
             if ((timerHits > 1000))
             {
@@ -100,7 +100,7 @@ namespace UninstallProduct
             DeleteProcess.Refresh();
             try
             {
-                int UpdateProcessExitCode = DeleteProcess.ExitCode;
+                int DeleteProcessExitCode = DeleteProcess.ExitCode;
             }
             catch (Exception)
             {
